@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Versioning;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Xunit;
+
+// The bridge is found in /proc, so the tests run on Linux only.
+[assembly: SupportedOSPlatform("linux")]
+
+namespace ChatTalk.McpRelay.Tests {
+    /// <summary>The built relay, copied to a temporary folder and run under mono as its client runs it.</summary>
+    sealed class Relay : IDisposable {
+        public static readonly string Bridge = Built("Bridge");
+
+        public readonly string Folder = Directory.CreateTempSubdirectory("relay").FullName;
+        public readonly string Link = "t" + Guid.NewGuid().ToString("N");
+        readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        Process process;
+
+        public Relay(string target) {
+            foreach (string file in Directory.GetFiles(Built("Relay")))
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            if (target != null) Target(target);
+        }
+
+        static string Built(string key) {
+            return typeof(Relay).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+                .Single(a => a.Key == key).Value;
+        }
+
+        public void Target(string path) {
+            File.WriteAllText(Path.Combine(Folder, "target.txt"), path);
+        }
+
+        /// <summary>A shell script named *.exe, which mono's Process.Start runs directly.</summary>
+        public string Script(string name, string body) {
+            string path = Path.Combine(Folder, name + ".exe");
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return path;
+        }
+
+        public Process Start() {
+            return Start("--link", Link);
+        }
+
+        public Process Start(params string[] args) {
+            ProcessStartInfo info = new ProcessStartInfo("mono") {
+                RedirectStandardInput = true, RedirectStandardOutput = true,
+            };
+            info.ArgumentList.Add(Path.Combine(Folder, "AppBridgeRelay.exe"));
+            foreach (string arg in args) info.ArgumentList.Add(arg);
+            process = Process.Start(info);
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
+            process.BeginOutputReadLine();
+            return process;
+        }
+
+        public void Send(string line) {
+            process.StandardInput.WriteLine(line);
+        }
+
+        /// <summary>The next line the client gets, or null after the wait.</summary>
+        public JsonNode Next(int seconds = 10) {
+            string line;
+            return lines.TryTake(out line, seconds * 1000) ? JsonNode.Parse(line) : null;
+        }
+
+        public int Exit() {
+            Assert.True(process.WaitForExit(15000), "the relay did not exit");
+            return process.ExitCode;
+        }
+
+        /// <summary>Bridge processes of this relay, found by their command line.</summary>
+        public int[] Bridges() {
+            return Directory.GetDirectories("/proc").Select(Path.GetFileName)
+                .Where(pid => pid.All(char.IsDigit)).Where(pid => {
+                    try {
+                        string line = File.ReadAllText("/proc/" + pid + "/cmdline");
+                        return line.Contains("--mcp-stdio\0--link\0" + Link + "\0");
+                    } catch (IOException) { return false; }
+                }).Select(int.Parse).ToArray();
+        }
+
+        /// <summary>Waits until the bridge has gone, and a moment more so the relay has seen it.</summary>
+        public void BridgeGone() {
+            for (int i = 0; i < 100 && Bridges().Length > 0; i++) Thread.Sleep(100);
+            Assert.Empty(Bridges());
+            Thread.Sleep(500);
+        }
+
+        public void Dispose() {
+            try { if (process != null && !process.HasExited) process.Kill(true); } catch (Exception) { }
+            try { Directory.Delete(Folder, true); } catch (Exception) { }
+        }
+    }
+}
