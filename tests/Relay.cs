@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,6 +6,7 @@ using System.Reflection;
 using System.Runtime.Versioning;
 using System.Text.Json.Nodes;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // The bridge is found in /proc, so the tests run on Linux only.
@@ -19,8 +19,8 @@ namespace ChatTalk.McpRelay.Tests {
 
         public readonly string Folder = Directory.CreateTempSubdirectory("relay").FullName;
         public readonly string Link = "t" + Guid.NewGuid().ToString("N");
-        readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         Process process;
+        Task<string> pending;
 
         public Relay(string target) {
             foreach (string file in Directory.GetFiles(Built("Relay")))
@@ -55,20 +55,24 @@ namespace ChatTalk.McpRelay.Tests {
             };
             info.ArgumentList.Add(Path.Combine(Folder, "AppBridgeRelay.exe"));
             foreach (string arg in args) info.ArgumentList.Add(arg);
-            process = Process.Start(info);
-            process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
-            process.BeginOutputReadLine();
-            return process;
+            return process = Process.Start(info);
         }
 
         public void Send(string line) {
             process.StandardInput.WriteLine(line);
         }
 
-        /// <summary>The next line the client gets, or null after the wait.</summary>
-        public JsonNode Next(int seconds = 10) {
-            string line;
-            return lines.TryTake(out line, seconds * 1000) ? JsonNode.Parse(line) : null;
+        public void Close() {
+            process.StandardInput.Close();
+        }
+
+        /// <summary>The next line the client gets.</summary>
+        public JsonNode Next() {
+            if (pending == null) pending = process.StandardOutput.ReadLineAsync();
+            Assert.True(pending.Wait(10000), "no line from the relay");
+            string line = pending.Result;
+            pending = null;
+            return JsonNode.Parse(line);
         }
 
         public int Exit() {
