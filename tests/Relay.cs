@@ -23,8 +23,10 @@ namespace ChatTalk.McpRelay.Tests {
         Task<string> pending;
 
         public Relay(string target) {
+            // A target.txt left there by a start by hand is not this test's.
             foreach (string file in Directory.GetFiles(Built("Relay")))
-                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+                if (Path.GetFileName(file) != "target.txt")
+                    File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             if (target != null) Target(target);
         }
 
@@ -91,8 +93,9 @@ namespace ChatTalk.McpRelay.Tests {
                 }).Select(int.Parse).ToArray();
         }
 
-        /// <summary>Waits until the bridge has gone, and a moment more so the relay has seen it.</summary>
-        public void BridgeGone() {
+        /// <summary>Kills the bridge and waits until it has gone, and a moment more so the relay has seen it.</summary>
+        public void KillBridge() {
+            Process.GetProcessById(Assert.Single(Bridges())).Kill();
             for (int i = 0; i < 100 && Bridges().Length > 0; i++) Thread.Sleep(100);
             Assert.Empty(Bridges());
             Thread.Sleep(500);

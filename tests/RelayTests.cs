@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -42,6 +41,12 @@ namespace ChatTalk.McpRelay.Tests {
             Assert.Equal(-32000, (int)line["error"]["code"]);
         }
 
+        static void Connect(Relay relay) {
+            relay.Start();
+            relay.Send(Initialize);
+            Assert.Equal("1", relay.Next()["id"].ToJsonString());
+        }
+
         [Fact]
         public void SessionThroughBridge() {
             using (Relay relay = new Relay(Relay.Bridge)) {
@@ -62,11 +67,8 @@ namespace ChatTalk.McpRelay.Tests {
         [Fact]
         public void RestartHoldsRequestsAndDropsCancelled() {
             using (Relay relay = new Relay(Relay.Bridge)) {
-                relay.Start();
-                relay.Send(Initialize);
-                Assert.NotNull(relay.Next());
-                Process.GetProcessById(Assert.Single(relay.Bridges())).Kill();
-                relay.BridgeGone();
+                Connect(relay);
+                relay.KillBridge();
                 relay.Send(Call("2"));
                 relay.Send(Call("3"));
                 relay.Send("{\"jsonrpc\":\"2.0\",\"method\":\"notifications/cancelled\",\"params\":{\"requestId\":2}}");
@@ -81,9 +83,7 @@ namespace ChatTalk.McpRelay.Tests {
             using (Relay relay = new Relay(null)) {
                 relay.Target(relay.Script("once", "read line\n" +
                     "echo '{\"jsonrpc\":\"2.0\",\"id\":1,\"result\":{\"protocolVersion\":\"1\"}}'\nread line"));
-                relay.Start();
-                relay.Send(Initialize);
-                Assert.NotNull(relay.Next());
+                Connect(relay);
                 relay.Target(Path.Combine(relay.Folder, "missing.exe"));
                 relay.Send(Call("\"x\""));
                 Refused(relay.Next(), "\"x\"");
@@ -95,14 +95,11 @@ namespace ChatTalk.McpRelay.Tests {
         [Fact]
         public void ChangedAgreementExits76() {
             using (Relay relay = new Relay(Relay.Bridge)) {
-                relay.Start();
-                relay.Send(Initialize);
-                Assert.NotNull(relay.Next());
+                Connect(relay);
                 relay.Target(relay.Script("other", "read line\n" +
                     "echo '{\"jsonrpc\":\"2.0\",\"id\":1,\"result\":{\"protocolVersion\":\"other\"," +
                     "\"capabilities\":{\"tools\":{\"listChanged\":true}}}}'\ncat >/dev/null"));
-                Process.GetProcessById(Assert.Single(relay.Bridges())).Kill();
-                relay.BridgeGone();
+                relay.KillBridge();
                 relay.Send(Call("2"));
                 Refused(relay.Next(), "2");
                 Assert.Equal(76, relay.Exit());
