@@ -266,7 +266,7 @@ namespace ChatTalk.McpRelay {
                 worker = null; dead = null;
             }
             // Wakes a retrier blocked in WaitOne, so it sees clientClosed and returns.
-            Signal();                                // wake a retrier so it can quit
+            Signal();
             if (gone != null) Stop(gone);
             Finish(0);
             return 0;
